@@ -5,7 +5,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Threading;
 using Brarovo.Data;
-using ImportedData = Brarovo.Integration.Monolit.BraratroMonolitDBService.ImportedData;
+using ImportedData = Brarovo.Integration.Monolit.ImportedData;
 using Brarovo.Framework.Data;
 using Brarovo.Framework.Common;
 using Brarovo.Common;
@@ -262,7 +262,7 @@ namespace Brarovo.Integration.Monolit
 										else
 										{
 											SyncNoticeCodes? code = allSuppliers.Count == 0
-												? SyncNoticeCodes.WrongSupplierInBraratro : SyncNoticeCodes.MoreThanOneSupplierInBraratro;
+												? SyncNoticeCodes.SupplierIsNull : SyncNoticeCodes.SupplierIsDeleted;
 											results.Add(new OperationResult(code.Value, SyncNotice.Format(code.Value, supplierRow.BraratroSupplierName)));
 										}
 									}
@@ -280,7 +280,7 @@ namespace Brarovo.Integration.Monolit
 										cachedDepartment = departments.FirstOrDefault(d => !d.Deleted);
 										if (cachedDepartment == null)
 										{
-											var code = departments.Count == 0 ? SyncNoticeCodes.WrongDepInBraratro : SyncNoticeCodes.MoreThanOneDepInBraratro;
+											var code = departments.Count == 0 ? SyncNoticeCodes.DepIsNull : SyncNoticeCodes.DepIsDeleted;
 											results.Add(new OperationResult(code, SyncNotice.Format(code, braratroStoreMappingRow.BraratroRestaurantId)));
 										}
 										// This transition happens even when no department was

@@ -5,13 +5,11 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
 using Brarovo.Data;
-using Brarovo.Framework.Attributes.JetBrains;
 using Brarovo.Framework.Common;
 using Brarovo.Framework.Data;
 using Brarovo.Framework.Windows.Common.Services;
 using Brarovo.Integration;
 using Brarovo.IntegrationPlugin;
-using Brarovo.Monolit;
 
 namespace Brarovo.Integration.Monolit
 {
@@ -196,6 +194,7 @@ namespace Brarovo.Integration.Monolit
                     // A null LastUpdateTime is passed through as is, for example after
                     // ResetLastUpdateTime or when the setting is empty.
                     WareSync.SyncronizeProductData(monolitConnection, LastUpdateTime, MonolitCodeGroups, logWrapper);
+                    CompanySync.SyncronizeUserData(monolitConnection, LastUpdateTime, logWrapper);
 
                     lock (this)
                     {

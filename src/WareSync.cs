@@ -131,6 +131,8 @@ namespace Brarovo.Integration.Monolit
 					CreateGroupTree(parentRow, null, data, groupImporter, sortedMapping);
 				}
 			}
+
+			TransferServiceClientFactory.ImportService.ImportEntities(groupImporter, false).CallSync();
 		}
 
 		private static void UpdateProducts(ImportedData data, IDictionary<string, MappingElement> groupMapping)
