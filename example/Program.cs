@@ -66,7 +66,7 @@ namespace MonolitHost
             settingsButton.Click += (sender, e) => new PropertiesForm(plugin, settingsFile).Show(this);
             Controls.Add(panel);
             Controls.Add(settingsButton);
-            ClientSize = new System.Drawing.Size(420, 320);
+            ClientSize = new System.Drawing.Size(560, 400);
         }
     }
 
