@@ -6,6 +6,7 @@ using System.Configuration;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Brarovo.Framework.Common;
@@ -34,6 +35,7 @@ namespace MonolitHost
                 try
                 {
                     plugin.ForcedRunProcess();
+                    WaitForPoolThreads();
                     return 0;
                 }
                 catch (Exception ex)
@@ -48,6 +50,23 @@ namespace MonolitHost
             Application.EnableVisualStyles();
             Application.Run(new HostForm(plugin, settingsFile));
             return 0;
+        }
+
+        /// <summary>
+        /// The plug-in sends its mails on pool threads: they finish before the program exits.
+        /// </summary>
+        private static void WaitForPoolThreads()
+        {
+            for (var i = 0; i < 600; i++)
+            {
+                ThreadPool.GetAvailableThreads(out var available, out _);
+                ThreadPool.GetMaxThreads(out var max, out _);
+                if (available == max)
+                {
+                    return;
+                }
+                Thread.Sleep(100);
+            }
         }
     }
 
