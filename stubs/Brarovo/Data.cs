@@ -80,13 +80,7 @@ namespace Brarovo.Framework.Data
     {
         public SimpleEntityImporter(string transferType, string name, bool ownEntities, string entityType)
         {
-            TransferType = transferType;
-            EntityType = entityType;
         }
-
-        public string TransferType { get; }
-
-        public string EntityType { get; }
 
         public List<ByValue<PersistedEntity>> EntitiesToImport { get; } = new List<ByValue<PersistedEntity>>();
 
