@@ -175,9 +175,9 @@ namespace Brarovo.Integration.Monolit
 				}
 
 				ProductType productType;
-				// Delete rows with a null Type also end up here, so they are counted as passed and
-				// never reach the delete branch.
-				if (currentRow.IsTypeNull() || (currentRow.Type != "Ware" && currentRow.Type != "Material"))
+				// Delete rows carry no Ware data, so their null Type is let through to the delete
+				// branch.
+				if (currentRow.OpCode != 3 && (currentRow.IsTypeNull() || (currentRow.Type != "Ware" && currentRow.Type != "Material")))
 				{
 					passedProducts++;
 					continue;

@@ -112,8 +112,9 @@ namespace Brarovo.Integration.Monolit.Tests
         public void WareExportTakesTheNewestChangeAndPassesRefusesDeletesAndSkipsUnchangedWares()
         {
             WriteBackOffice($"<Product Id=\"{Id("f003")}\" Num=\"W3\" Type=\"GOODS\"><Name>Своё блюдо</Name></Product>" +
-                $"<Product Id=\"{Id("f004")}\" Num=\"W4\" Type=\"OUTER\"><Name>Сливки (старое)</Name></Product>",
-                Mapping("Product", "f001", "W1") + Mapping("Product", "f004", "W4"));
+                $"<Product Id=\"{Id("f004")}\" Num=\"W4\" Type=\"OUTER\"><Name>Сливки (старое)</Name></Product>" +
+                $"<Product Id=\"{Id("f006")}\" Num=\"W6\" Type=\"OUTER\"><Name>Ряженка</Name></Product>",
+                Mapping("Product", "f001", "W1") + Mapping("Product", "f004", "W4") + Mapping("Product", "f006", "W6"));
             AddSampleData();
             LogChange("W1", 3, "2026-01-11 08:00");
             AddWare("W2", "3", "Мыло", 1, "2026-01-10 08:00");
@@ -121,11 +122,13 @@ namespace Brarovo.Integration.Monolit.Tests
             AddWare("W4", "2", "Сливки", 2, "2026-01-10 11:00");
             LogChange("W4", 3, "2026-01-10 10:00");
             AddWare("W5", "2", "Творог", 1, "2026-01-10 08:00");
+            LogChange("W6", 3, "2026-01-10 08:00");
 
             Plugin.ForcedRunProcess();
 
-            Assert.Contains("Wares successfully exported: new=1, updated=1, deleted=1, passed=1", Servers.Log.GetEvents().Select(e => e.RenderedMessage));
+            Assert.Contains("Wares successfully exported: new=1, updated=1, deleted=2, passed=1", Servers.Log.GetEvents().Select(e => e.RenderedMessage));
             Assert.True(EntityManager.INSTANCE.Get<Product>(Id("f001")).Deleted);
+            Assert.True(EntityManager.INSTANCE.Get<Product>(Id("f006")).Deleted);
             Assert.Null(Imported<Product>("W2"));
             Assert.Null(Imported<Product>("W3"));
             Assert.Equal("Своё блюдо", EntityManager.INSTANCE.Get<Product>(Id("f003")).NameLocal);
