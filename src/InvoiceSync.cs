@@ -352,10 +352,11 @@ namespace Brarovo.Integration.Monolit
 										results.Add(result);
 
 										// VAT is compared only when the total matches, so at most
-										// one mismatch notice is added.
-										if (depRow.TotalCost != invoice.Sum)
+										// one mismatch notice is added. A document that could not
+										// be built is not compared.
+										if (invoice != null && depRow.TotalCost != invoice.Sum)
 											results.Add(new OperationResult(SyncNoticeCodes.WrongValuesSum, SyncNotice.Format(SyncNoticeCodes.WrongValuesSum, depRow.TotalCost, invoice.Sum)));
-										else if (depRow.NDS != invoice.NdsSum)
+										else if (invoice != null && depRow.NDS != invoice.NdsSum)
 											results.Add(new OperationResult(SyncNoticeCodes.WrongValuesNds, SyncNotice.Format(SyncNoticeCodes.WrongValuesNds, depRow.NDS, invoice.NdsSum)));
 
 										results.Add(result);
@@ -373,11 +374,11 @@ namespace Brarovo.Integration.Monolit
 					// sent again.
 					if (results.All(r => r.Success) && invoice != null)
 					{
-						if (!map.ContainsKey(dep))
-							map.Add(dep, new Dictionary<ImportedData.BraratroDocumentHeaderRow, IncomingInvoice>());
-
 						if (!uncreatedDocuments.Exists(i => i == invoice.IncomingDocumentNumber))
 						{
+							if (!map.ContainsKey(dep))
+								map.Add(dep, new Dictionary<ImportedData.BraratroDocumentHeaderRow, IncomingInvoice>());
+
 							map[dep].Add(depRow, invoice);
 						}
 					}
@@ -674,10 +675,10 @@ namespace Brarovo.Integration.Monolit
 
 
             SupplierPriceList supplierPriceList;
-            // The service is called only on a cache miss or when the date is outside the cached
-            // list. A null result is cached as well, and then every line fails with the
+            // The service is called on a cache miss, when no list was found before, or when the
+            // date is outside the cached list. With no list, every line fails with the
             // product-relation notice.
-            if (!supplierPriceMap.TryGetValue(supplier, out supplierPriceList) || !supplierPriceList.ContainsDate(date))
+            if (!supplierPriceMap.TryGetValue(supplier, out supplierPriceList) || supplierPriceList == null || !supplierPriceList.ContainsDate(date))
             {
                 var suppliers = new List<Guid> { supplier.Id };
                 /*обращение к Сервису*/
@@ -705,6 +706,7 @@ namespace Brarovo.Integration.Monolit
 					var supplierPriceListItem = supplierPriceList == null ? new List<SupplierPriceListItem>() : supplierPriceList.AllNotDeletedItems().Where(i => i.SupplierProduct.Equals(brarovoProduct.First())).ToList();
 					if (supplierPriceListItem.Any())
 					{
+						var unitErrors = new List<OperationResult>();
 						foreach (var priceListItem in supplierPriceListItem)
 						{
 							var container = priceListItem.NativeProduct.Containers.FirstOrDefault(c => c.Id == priceListItem.ContainerId);
@@ -714,7 +716,7 @@ namespace Brarovo.Integration.Monolit
 							// With CheckUnit off, the first price-list item is used. With it on,
 							// the line's unit must match the container name, or the main unit's
 							// short or full name, ignoring case. The first item that matches is
-							// used.
+							// used, and the unit errors of the items before it are dropped.
 							if (!CheckUnit || string.Compare(unitName, row.UnitName, StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(uName, row.UnitName, StringComparison.OrdinalIgnoreCase) == 0)
 							{
 								// A missing VAT or cost on a line becomes 0 instead of failing the
@@ -729,15 +731,18 @@ namespace Brarovo.Integration.Monolit
 								invoiceRecord.Nds = ndsWare;
 								invoiceRecord.InPrice = wareCost;
 								records.Add(invoiceRecord);
+								unitErrors.Clear();
 								break;
 							}
 							else
 							{
 								var err = new OperationResult(SyncNoticeCodes.WrongUnit, SyncNotice.Format(SyncNoticeCodes.WrongUnit, priceListItem.NativeProduct.Name,
 									priceListItem.NativeProduct.Code, row.UnitName, row.RowId));
-								errList.Add(err);
+								unitErrors.Add(err);
 							}
 						}
+
+						unitErrors.ForEach(errList.Add);
 					}
 					else
 					{

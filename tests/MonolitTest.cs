@@ -146,12 +146,14 @@ namespace Brarovo.Integration.Monolit.Tests
 
         /// <summary>
         /// A department R1 with the stores "Основной склад" and "Бар", the supplier SUP1, its OUTER product
-        /// W1 priced against the own product 101 in the container "уп", and the given entities and mappings.
+        /// W1 priced against the own product 101 in the container "уп" (and the given further items), and the
+        /// given entities and mappings.
         /// </summary>
-        protected static void WriteBackOffice(string entities = "", string mappings = "", string server = "<Server Connected=\"true\"><CurrentNode Chain=\"false\" /></Server>")
+        protected static void WriteBackOffice(string entities = "", string mappings = "", string server = "<Server Connected=\"true\"><CurrentNode Chain=\"false\" /></Server>",
+            string priceListItems = "", string documentTime = "09:00")
         {
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackOffice.xml"),
-                $@"<BackOffice Edition=""Local""><Company CompanyName=""Ресторанная группа"" DocumentDefaultTime=""09:00"" />{server}<Entities>
+                $@"<BackOffice Edition=""Local""><Company CompanyName=""Ресторанная группа"" DocumentDefaultTime=""{documentTime}"" />{server}<Entities>
 <MeasureUnit Id=""{Id("a001")}"" MainUnit=""true""><Name>кг</Name><FullName>килограмм</FullName></MeasureUnit>
 <Department Id=""{Id("d001")}"" DepartmentId=""R1""><Name>Ресторан на Невском</Name></Department>
 <Store Id=""{Id("5001")}"" Code=""1"" ParentDepartmentId=""{Id("d001")}""><Name>Основной склад</Name></Store>
@@ -159,7 +161,7 @@ namespace Brarovo.Integration.Monolit.Tests
 <User Id=""{Id("e001")}"" Code=""SUP1"" Supplier=""true""><Name>ООО Молочник</Name></User>
 <Product Id=""{Id("f001")}"" Num=""W1"" Type=""OUTER""><Name>Молоко 3,2%</Name></Product>
 <Product Id=""{Id("f101")}"" Num=""101"" Type=""GOODS"" MainUnitId=""{Id("a001")}""><Name>Молоко</Name><Containers><Container Id=""{Id("c001")}"" Name=""уп"" Count=""1"" /></Containers></Product>
-<SupplierPriceList Id=""{Id("b001")}"" SupplierId=""{Id("e001")}"" DateFrom=""2020-01-01"" DateTo=""2030-12-31""><Items><SupplierPriceListItem SupplierProductId=""{Id("f001")}"" NativeProductId=""{Id("f101")}"" ContainerId=""{Id("c001")}"" /></Items></SupplierPriceList>
+<SupplierPriceList Id=""{Id("b001")}"" SupplierId=""{Id("e001")}"" DateFrom=""2020-01-01"" DateTo=""2030-12-31""><Items><SupplierPriceListItem SupplierProductId=""{Id("f001")}"" NativeProductId=""{Id("f101")}"" ContainerId=""{Id("c001")}"" />{priceListItems}</Items></SupplierPriceList>
 {entities}</Entities><Mappings>{mappings}</Mappings></BackOffice>");
         }
 

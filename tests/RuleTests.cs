@@ -57,6 +57,44 @@ namespace Brarovo.Integration.Monolit.Tests
         }
 
         [Fact]
+        public void EachInvoiceOfASupplierWithoutAPriceListIsMailedAsUnrelatedWares()
+        {
+            WriteBackOffice($"<User Id=\"{Id("e002")}\" Code=\"SUP2\" Supplier=\"true\"><Name>ООО Второй</Name></User>");
+            Insert("BraratroStoreMapping", "REST2", "R1", "Бар");
+            AddInvoice(1, "N-1", sender: "C2");
+            AddInvoice(2, "N-2", sender: "C2", restaurant: "REST2");
+
+            Plugin.ForcedRunProcess();
+
+            Assert.Equal(new[] { "[ERROR-15] (1), REST1", "[ERROR-15] (1), REST2" }, SentMails().Select(Notice));
+            Assert.Empty(DoneRows());
+        }
+
+        [Fact]
+        public void AnInvoiceThatCannotBeBuiltIsMailedAsASystemErrorAndLeftUndone()
+        {
+            WriteBackOffice(documentTime: "9:00");
+            AddInvoice(1, "N-1");
+
+            Plugin.ForcedRunProcess();
+
+            Assert.StartsWith("[ERROR-100] ", Notice(Assert.Single(SentMails())));
+            Assert.Empty(DoneRows());
+        }
+
+        [Fact]
+        public void WithTheUnitCheckALaterPriceListItemInTheLinesUnitIsTaken()
+        {
+            WriteBackOffice(priceListItems: $"<SupplierPriceListItem SupplierProductId=\"{Id("f001")}\" NativeProductId=\"{Id("f101")}\" />");
+            AddInvoice(1, "N-1", unit: "кг");
+
+            Plugin.ForcedRunProcess();
+
+            Assert.Equal(2m, Invoice("N-1").Records.Single().PackageAmount);
+            Assert.Equal(new long[] { 1 }, DoneRows());
+        }
+
+        [Fact]
         public void UnmappedRestaurantsGetOneSummaryWarningAndTheirRowsStayUndone()
         {
             WriteBackOffice();
