@@ -617,16 +617,18 @@ namespace Brarovo.Integration.Monolit
 
         private void buttonEditTemplate_ButtonPressed(object sender, DevExpress.XtraEditors.Controls.ButtonPressedEventArgs e)
         {
-            OpenFileDialog fileDialog = new OpenFileDialog();
-            // RestoreDirectory puts the process current directory back after the dialog closes, so
-            // this starting folder stays the same between opens.
-            fileDialog.InitialDirectory = Directory.GetCurrentDirectory();
-            fileDialog.Filter = "Excel files (*.xls)|*.xls";
-            fileDialog.RestoreDirectory = true;
-            fileDialog.Multiselect = false;
-            if (fileDialog.ShowDialog(this) == DialogResult.OK)
+            using (OpenFileDialog fileDialog = new OpenFileDialog())
             {
-                buttonEditTemplate.Text = fileDialog.FileName;
+                // RestoreDirectory puts the process current directory back after the dialog closes, so
+                // this starting folder stays the same between opens.
+                fileDialog.InitialDirectory = Directory.GetCurrentDirectory();
+                fileDialog.Filter = "Excel files (*.xls)|*.xls";
+                fileDialog.RestoreDirectory = true;
+                fileDialog.Multiselect = false;
+                if (fileDialog.ShowDialog(this) == DialogResult.OK)
+                {
+                    buttonEditTemplate.Text = fileDialog.FileName;
+                }
             }
         }
 
@@ -644,10 +646,10 @@ namespace Brarovo.Integration.Monolit
                     {
                         foreach (Control control in propertiesForm.Controls.Find("PropertyGrid", true))
                         {
-                            // The cast throws if the grid is showing an object of a different
-                            // type.
+                            // A grid showing an object of a different type gives no settings
+                            // here.
                             if (control is PropertyGrid)
-                                settings = (MonolitIntegratinSettings)((PropertyGrid)control).SelectedObject;
+                                settings = ((PropertyGrid)control).SelectedObject as MonolitIntegratinSettings;
                         }
                     }
                 }

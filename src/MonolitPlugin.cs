@@ -219,7 +219,7 @@ namespace Brarovo.Integration.Monolit
             }
             catch (Exception ex)
             {
-                logWrapper.Log.Error(string.Format("Exporting data from Monolit error: " + ex.Message), ex);
+                logWrapper.Log.Error("Exporting data from Monolit error: " + ex.Message, ex);
                 // Rethrowing with "throw ex" resets the stack trace; the full exception is already
                 // logged above.
                 throw ex;

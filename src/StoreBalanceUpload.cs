@@ -85,6 +85,7 @@ namespace Brarovo.Integration.Monolit
 			sb.Replace("<", "_");
 			sb.Replace(">", "_");
 			sb.Replace("|", "_");
+			sb.Replace("\"", "_");
 
 			var path = Directory.GetCurrentDirectory();
 			if (path[path.Length - 1] != '\\')
