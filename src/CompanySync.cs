@@ -74,7 +74,7 @@ namespace Brarovo.Integration.Monolit {
         /// </summary>
         private static void UpdateCompanies(ImportedData data) {
             List<MappingElement> uploadedCompanies = TransferServiceClientFactory.ImportService
-                .GetMappingElementsAll("MonolitIntegration", typeof(User).Name).CallSync();
+                .GetMappingElementsAll(MonolitPlugin.TRANSFER_TYPE, typeof(User).Name).CallSync();
 
             // Column "ElementId" as externalElementId, company.Id as NativeElementId
             SortedDictionary<String, MappingElement> companiesMap = new SortedDictionary<String, MappingElement>();
@@ -84,8 +84,8 @@ namespace Brarovo.Integration.Monolit {
                 companiesMap[uploadedCompany.ExternalElementId] = uploadedCompany;
             }
 
-            SimpleEntityImporter companyImporter = new SimpleEntityImporter("MonolitIntegration",
-                "Интеграция с системой Монолит", true, typeof(User).Name);
+            SimpleEntityImporter companyImporter = new SimpleEntityImporter(MonolitPlugin.TRANSFER_TYPE,
+                MonolitPlugin.TRANSFER_NAME, true, typeof(User).Name);
 
             uint newCount = 0;
             uint updateCount = 0;
@@ -116,7 +116,7 @@ namespace Brarovo.Integration.Monolit {
 
                 // Opcode 3 is a delete. An element that was never mapped has nothing in Chain to
                 // delete and counts as passed.
-                if (companyRow.OpCode == 3) { // DELETE
+                if (companyRow.OpCode == (int)MonolitPlugin.OpCode.Delete) { // DELETE
                     if (companyId != null) {
                         // A stub carrying only the id and name is enough to flag the existing
                         // entity as deleted.
@@ -141,7 +141,7 @@ namespace Brarovo.Integration.Monolit {
 
                     companyImporter.NewMappingElements.Add(
                         new MappingElement(Guid.NewGuid(),
-                            "MonolitIntegration", typeof(User).Name, (Guid)companyId, companyRow.ElementId));
+                            MonolitPlugin.TRANSFER_TYPE, typeof(User).Name, (Guid)companyId, companyRow.ElementId));
                     ++newCount;
                 } else {
                     ++updateCount;

@@ -144,12 +144,11 @@ namespace Brarovo.Integration.Monolit {
         {
             base.Load(settingsNode);
 
-            // The literal must match MonolitSettingsXmlAlias.MonolitSettings.
-            var monolitSettingsElement = settingsNode.SelectSingleNode("monolit");
+            var monolitSettingsElement = settingsNode.SelectSingleNode(MonolitSettingsXmlAlias.MonolitSettings);
             if (monolitSettingsElement == null)
             {
                 throw new Brarovo.Framework.Common.BrarovoException(
-                    string.Format("'{0}' must be defined for {1}", "monolit", GetType()));
+                    string.Format("'{0}' must be defined for {1}", MonolitSettingsXmlAlias.MonolitSettings, GetType()));
             }
 
             this.SqlServer = Brarovo.Framework.Xml.XmlHelper.GetAttrValue<String>(
@@ -201,11 +200,11 @@ namespace Brarovo.Integration.Monolit {
         {
             base.Save(settingsNode);
 
-            var monolitSettingsElement = settingsNode.SelectSingleNode("monolit");
+            var monolitSettingsElement = settingsNode.SelectSingleNode(MonolitSettingsXmlAlias.MonolitSettings);
             if (monolitSettingsElement == null)
             {
                 throw new Brarovo.Framework.Common.BrarovoException(
-                    string.Format("'{0}' must be defined for {1}", "monolit", GetType()));
+                    string.Format("'{0}' must be defined for {1}", MonolitSettingsXmlAlias.MonolitSettings, GetType()));
             }
 
             Brarovo.Framework.Xml.XmlHelper.SetAttribute(

@@ -36,7 +36,7 @@ namespace Brarovo.Integration.Monolit
 			var department = EntityManager.INSTANCE.Get<Department>(departmentId);
 			var stores = ServiceClientFactory.CorporationService.GetStores(department).CallSync();
 
-			List<MappingElement> productMapping = TransferServiceClientFactory.ImportService.GetMappingElementsAll("MonolitIntegration", typeof(Product).Name).CallSync();
+			List<MappingElement> productMapping = TransferServiceClientFactory.ImportService.GetMappingElementsAll(MonolitPlugin.TRANSFER_TYPE, typeof(Product).Name).CallSync();
 			var sortedMapping = new SortedDictionary<Guid, MappingElement>();
 			foreach (var productMap in productMapping)
 			{

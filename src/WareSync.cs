@@ -87,7 +87,7 @@ namespace Brarovo.Integration.Monolit
 			else
 			{
 				id = Guid.NewGuid();
-				var newMap = new MappingElement(Guid.NewGuid(), "MonolitIntegration", typeof(ProductGroup).Name, id.Value, parentRow.TreeId);
+				var newMap = new MappingElement(Guid.NewGuid(), MonolitPlugin.TRANSFER_TYPE, typeof(ProductGroup).Name, id.Value, parentRow.TreeId);
 				importer.NewMappingElements.Add(newMap);
 				sortedMapping.Add(parentRow.TreeId, newMap);
 			}
@@ -113,14 +113,14 @@ namespace Brarovo.Integration.Monolit
 
 		private static void UpdateGroups(ImportedData data, out SortedDictionary<string, MappingElement> sortedMapping)
 		{
-			List<MappingElement> groupMapping = TransferServiceClientFactory.ImportService.GetMappingElementsAll("MonolitIntegration", typeof(ProductGroup).Name).CallSync();
+			List<MappingElement> groupMapping = TransferServiceClientFactory.ImportService.GetMappingElementsAll(MonolitPlugin.TRANSFER_TYPE, typeof(ProductGroup).Name).CallSync();
 			sortedMapping = new SortedDictionary<string, MappingElement>();
 			foreach (var group in groupMapping)
 			{
 				sortedMapping[group.ExternalElementId] = group;
 			}
 
-			var groupImporter = new SimpleEntityImporter("MonolitIntegration", "Интеграция с системой Монолит", false, typeof(ProductGroup).Name);
+			var groupImporter = new SimpleEntityImporter(MonolitPlugin.TRANSFER_TYPE, MonolitPlugin.TRANSFER_NAME, false, typeof(ProductGroup).Name);
 
 			foreach (ImportedData.TreeRow parentRow in data.Tree.Rows)
 			{
@@ -143,7 +143,7 @@ namespace Brarovo.Integration.Monolit
 			uint passedProducts = 0;
 
 			//каждый элемент коллекции соответствует элементу другой системы (в нашем случае Монолита)
-			List<MappingElement> productMappings = TransferServiceClientFactory.ImportService.GetMappingElementsAll("MonolitIntegration", typeof(Product).Name).CallSync();
+			List<MappingElement> productMappings = TransferServiceClientFactory.ImportService.GetMappingElementsAll(MonolitPlugin.TRANSFER_TYPE, typeof(Product).Name).CallSync();
 			var productMapping = new SortedDictionary<string, MappingElement>();
 			foreach (var product in productMappings)
 			{
@@ -153,7 +153,7 @@ namespace Brarovo.Integration.Monolit
 			var oldBraratroProducts = EntityManager.INSTANCE.GetAll<Product>();
 			var mainUnit = EntityManager.INSTANCE.GetAll<MeasureUnit>().FirstOrDefault(mu => mu.MainUnit);
 
-			var productImporter = new SimpleEntityImporter("MonolitIntegration", "Интеграция с системой Монолит", true, typeof(Product).Name);
+			var productImporter = new SimpleEntityImporter(MonolitPlugin.TRANSFER_TYPE, MonolitPlugin.TRANSFER_NAME, true, typeof(Product).Name);
 
 			for (var row = 0; row < data.Ware.Rows.Count; row++)
 			{
@@ -177,7 +177,7 @@ namespace Brarovo.Integration.Monolit
 				ProductType productType;
 				// Delete rows carry no Ware data, so their null Type is let through to the delete
 				// branch.
-				if (currentRow.OpCode != 3 && (currentRow.IsTypeNull() || (currentRow.Type != "Ware" && currentRow.Type != "Material")))
+				if (currentRow.OpCode != (int)MonolitPlugin.OpCode.Delete && (currentRow.IsTypeNull() || (currentRow.Type != "Ware" && currentRow.Type != "Material")))
 				{
 					passedProducts++;
 					continue;
@@ -196,7 +196,7 @@ namespace Brarovo.Integration.Monolit
 
 				// OpCode 3 marks a deletion. Only a mapped product that is not already deleted is
 				// flagged and counted.
-				if (currentRow.OpCode == 3) //удаление
+				if (currentRow.OpCode == (int)MonolitPlugin.OpCode.Delete) //удаление
 				{
 					if (productId != null)
 					{
@@ -227,7 +227,7 @@ namespace Brarovo.Integration.Monolit
 					// An existing OUTER product with the same code is taken over through a new
 					// mapping. It still counts as new, not as updated.
 					productId = oldProduct != null ? oldProduct.Id : Guid.NewGuid();
-					productImporter.NewMappingElements.Add(new MappingElement(Guid.NewGuid(), "MonolitIntegration", typeof(Product).Name, productId.Value, currentRow.WareId)); //создаем соответсвие
+					productImporter.NewMappingElements.Add(new MappingElement(Guid.NewGuid(), MonolitPlugin.TRANSFER_TYPE, typeof(Product).Name, productId.Value, currentRow.WareId)); //создаем соответсвие
 					newProductsCount++;
 				}
 				else
