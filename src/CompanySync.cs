@@ -60,12 +60,12 @@ namespace Brarovo.Integration.Monolit {
             sqlCommand.CommandTimeout = 1800;
 
             SqlDataAdapter sqlDataAdapter = new SqlDataAdapter(sqlCommand);
-            ImportedData importedInvoicesData = new ImportedData();
+            ImportedData importedData = new ImportedData();
 
             // Заполняем таблицу полученными данными
-            sqlDataAdapter.Fill(importedInvoicesData.CompanyInfo);
+            sqlDataAdapter.Fill(importedData.CompanyInfo);
 
-            UpdateCompanies(importedInvoicesData);
+            UpdateCompanies(importedData);
         }
 
         /// <summary>

@@ -70,7 +70,7 @@ namespace Brarovo.Integration.Monolit
 		private const string AllStr = "ALL";
 
 		private readonly LogWrapper logWrapper;
-		private readonly SqlConnection connectionString;
+		private readonly SqlConnection connection;
 		private readonly MailSettings mailSettings;
 		private readonly bool CheckUnit;
 		public Exception ErrorToSendEmail { get; set; }
@@ -94,7 +94,7 @@ namespace Brarovo.Integration.Monolit
 			logWrapper = logWrp;
 			CheckUnit = checkUnit;
 			mailSettings = new MailSettings(sett.EmailFrom, new List<string> { sett.EmailToFirst, sett.EmailToSecond }, sett.Host, sett.HostPort, sett.UseDefaultCredentials, sett.CredentialLogin, sett.CredentialPassword, sett.EnableSSL);
-			connectionString = monolitConnection;
+			connection = monolitConnection;
 			// Sets the batch size for the flush in ImportIncomingDocuments, replacing the default
 			// of 1.
 			FlushingInvoiceCount = sett.FlushingInvoiceCount;
@@ -195,11 +195,11 @@ namespace Brarovo.Integration.Monolit
 						{
 							case ExportState.GetRestaurantStoreInBraratroStoreMapping:
 								{
-									var adapter = GetStoreMapping(depRow.RestaurantId);
-									if (adapter.Rows.Count > 0)
+									var dataTable = GetStoreMapping(depRow.RestaurantId);
+									if (dataTable.Rows.Count > 0)
 									{
-										braratroStoreMappingRow = (ImportedData.BraratroStoreMappingRow)adapter.Rows[0];
-										if (adapter.Rows.Count == 1)
+										braratroStoreMappingRow = (ImportedData.BraratroStoreMappingRow)dataTable.Rows[0];
+										if (dataTable.Rows.Count == 1)
 											state = ExportState.CheckIsDeleted;
 										else
 											results.Add(new OperationResult(SyncNoticeCodes.MoreThanOneRestaurant, SyncNotice.Format(SyncNoticeCodes.MoreThanOneRestaurant, depRow.RestaurantId)));
@@ -233,11 +233,11 @@ namespace Brarovo.Integration.Monolit
 								}
 							case ExportState.GetSupplierInBraratroAllowedSuppliers:
 								{
-									var adapter = GetAllowedSupplier(depRow.SenderId);
-									if (adapter.Rows.Count > 0)
+									var dataTable = GetAllowedSupplier(depRow.SenderId);
+									if (dataTable.Rows.Count > 0)
 									{
-										supplierRow = (ImportedData.BraratroAllowedSuppliersRow)adapter.Rows[0];
-										if (adapter.Rows.Count == 1)
+										supplierRow = (ImportedData.BraratroAllowedSuppliersRow)dataTable.Rows[0];
+										if (dataTable.Rows.Count == 1)
 											state = ExportState.GetSupplierInBraratro;
 										else
 											results.Add(new OperationResult(SyncNoticeCodes.MoreThanOneSupplier, SyncNotice.Format(SyncNoticeCodes.MoreThanOneSupplier, depRow.SenderId)));
@@ -307,13 +307,13 @@ namespace Brarovo.Integration.Monolit
 								}
 							case ExportState.GetGoodsInBraratroDocumentLines:
 								{
-									var adapter = GetGoodsFromDocumentLines(depRow.DocNo, depRow.LoadDate);
-									cachedRecordsRows = adapter.Rows.Cast<ImportedData.BraratroDocumentLinesRow>().ToList();
+									var dataTable = GetGoodsFromDocumentLines(depRow.DocNo, depRow.LoadDate);
+									cachedRecordsRows = dataTable.Rows.Cast<ImportedData.BraratroDocumentLinesRow>().ToList();
 									state = ExportState.GetGoodsInBraratro;
 									// An invoice with no lines only produces a warning mail.
 									// Processing continues, and GetGoodsInBraratro returns no
 									// errors for empty input.
-									if (adapter.Rows.Count == 0)
+									if (dataTable.Rows.Count == 0)
 									{
 										var error = new SyncNotice(SyncNotice.Info(SyncNoticeCodes.InvoiceIsEmpty) + GetRowInfo(depRow), SyncNoticeCodes.InvoiceIsEmpty);
 										SendMail(new List<SyncNotice> { error }, string.Empty, dep, false);
@@ -517,7 +517,7 @@ namespace Brarovo.Integration.Monolit
 		{
 			logWrapper.Log.InfoFormat(INVOICES_LIST_LOADING_START);
 			var command = new SqlCommand();
-			command.Connection = connectionString;
+			command.Connection = connection;
 			command.CommandTimeout = ConncetionTimeout;
 
 			command.CommandText = DOC_HEADERS_QUERY;
@@ -535,7 +535,7 @@ namespace Brarovo.Integration.Monolit
 			logWrapper.Log.InfoFormat(SUPPLIERS_LOADING_START);
 			var command = new SqlCommand
 			{
-				Connection = connectionString,
+				Connection = connection,
 				CommandTimeout = ConncetionTimeout,
 				CommandText = SUPPLIER_QUERY,
 			};
@@ -553,7 +553,7 @@ namespace Brarovo.Integration.Monolit
 			logWrapper.Log.InfoFormat(STORES_LOADING_START);
 			var command = new SqlCommand
 			{
-				Connection = connectionString,
+				Connection = connection,
 				CommandTimeout = ConncetionTimeout,
 				CommandText = STORE_MAPPING_QUERY,
 			};
@@ -572,7 +572,7 @@ namespace Brarovo.Integration.Monolit
 			logWrapper.Log.InfoFormat(INVOICE_RECORDS_LOADING_START);
 			var command = new SqlCommand
 			{
-				Connection = connectionString,
+				Connection = connection,
 				CommandTimeout = ConncetionTimeout,
 				CommandText = DOC_LINES_QUERY,
 			};
@@ -591,7 +591,7 @@ namespace Brarovo.Integration.Monolit
 		{
 			var operationResult = new OperationResult(true, true);
 			var command = new SqlCommand();
-			command.Connection = connectionString;
+			command.Connection = connection;
 			command.CommandTimeout = ConncetionTimeout;
 
 			// Each RowId gets its own parameter. For ids 5 and 9, the command becomes "... IN
@@ -767,7 +767,7 @@ namespace Brarovo.Integration.Monolit
 			return errList;
 		}
 
-		private OperationResult CreateDocument(BindingList<InvoiceRecord> records, User supplier, Store store, DateTime DocDate, string DoсumentNumber, string IncomingDocNo, out IncomingInvoice invoice)
+		private OperationResult CreateDocument(BindingList<InvoiceRecord> records, User supplier, Store store, DateTime DocDate, string DocumentNumber, string IncomingDocNo, out IncomingInvoice invoice)
 		{
 			var operationResult = new OperationResult(true, true);
 			invoice = null;
@@ -777,7 +777,7 @@ namespace Brarovo.Integration.Monolit
 				// document date.
 				var invoiceTime = CompanySetup.INSTANCE.GetDocumentDefaultTime(DocumentType.INCOMING_INVOICE, DocDate);
 
-				invoice = (IncomingInvoice)builder.CreateInvoice(GuidGenerator.Next(), invoiceTime, DocumentStatus.VALID, DoсumentNumber, supplier,
+				invoice = (IncomingInvoice)builder.CreateInvoice(GuidGenerator.Next(), invoiceTime, DocumentStatus.VALID, DocumentNumber, supplier,
 					dueDate: null, employeeConfirmed: null, employeeProxied: null, responsibleEmployee: null, store: store, records: records);
 
 				// The incoming number and date tie the document to its source row. The import
@@ -795,7 +795,7 @@ namespace Brarovo.Integration.Monolit
 			return operationResult;
 		}
 
-		private OperationResult CreateDeletedDocumentStub(User supplier, Store store, DateTime DocDate, string DoсumentNumber, string IncomingDocNo, out IncomingInvoice invoice)
+		private OperationResult CreateDeletedDocumentStub(User supplier, Store store, DateTime DocDate, string DocumentNumber, string IncomingDocNo, out IncomingInvoice invoice)
 		{
 			var operationResult = new OperationResult(true, true);
 			// A delete request is an empty invoice with DELETED status and the incoming number of
@@ -805,7 +805,7 @@ namespace Brarovo.Integration.Monolit
 			{
 				var invoiceTime = CompanySetup.INSTANCE.GetDocumentDefaultTime(DocumentType.INCOMING_INVOICE, DocDate);
 
-				invoice = (IncomingInvoice)builder.CreateInvoice(GuidGenerator.Next(), invoiceTime, DocumentStatus.VALID, DoсumentNumber, supplier,
+				invoice = (IncomingInvoice)builder.CreateInvoice(GuidGenerator.Next(), invoiceTime, DocumentStatus.VALID, DocumentNumber, supplier,
 					dueDate: null, employeeConfirmed: null, employeeProxied: null, responsibleEmployee: null, store: store, records: new BindingList<InvoiceRecord>());
 
 				invoice.IncomingDocumentNumber = IncomingDocNo;
