@@ -261,9 +261,9 @@ namespace Brarovo.Integration.Monolit
 											state = ExportState.GetRestaurantInBraratro;
 										else
 										{
-											SyncNoticeCodes? code = allSuppliers.Count == 0
+											var code = allSuppliers.Count == 0
 												? SyncNoticeCodes.SupplierIsNull : SyncNoticeCodes.SupplierIsDeleted;
-											results.Add(new OperationResult(code.Value, SyncNotice.Format(code.Value, supplierRow.BraratroSupplierName)));
+											results.Add(new OperationResult(code, SyncNotice.Format(code, supplierRow.BraratroSupplierName)));
 										}
 									}
 									else

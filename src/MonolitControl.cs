@@ -655,7 +655,7 @@ namespace Brarovo.Integration.Monolit
                 }
 
                 if (settings == null)
-                    settings = (MonolitIntegratinSettings)plugin.Settings; ;
+                    settings = (MonolitIntegratinSettings)plugin.Settings;
 
                 // Both recipient entries go into the list even if one of them is empty. IsCorrect
                 // decides whether the settings are good enough to send.
@@ -669,7 +669,7 @@ namespace Brarovo.Integration.Monolit
                     }
                     catch (Exception exception)
                     {
-                        GuiUtil.ShowErrorMessage(this, $"{exception.Message} {"Проверьте настройки."}", "Не удалось отправить сообщение.");
+                        GuiUtil.ShowErrorMessage(this, $"{exception.Message} Проверьте настройки.", "Не удалось отправить сообщение.");
                     }
                 }
                 else

@@ -42,7 +42,7 @@ namespace Brarovo.Integration.Monolit
                 Common.Edition.CurrentEdition = (ServerInstance.INSTANCE.ChainNode != null && ServerInstance.INSTANCE.ChainNode.Chain || ServerInstance.INSTANCE.CurrentNode.Chain)
                     ? Common.BackVisualizationMode.Network
                     : Common.BackVisualizationMode.Local;
-                logWrapper.Log.InfoFormat("CurrentNode.Chain = {0}, ChainNode.Chain = {1}.", ServerInstance.INSTANCE.CurrentNode.Chain, (ServerInstance.INSTANCE.ChainNode != null && ServerInstance.INSTANCE.ChainNode.Chain ? true : false));
+                logWrapper.Log.InfoFormat("CurrentNode.Chain = {0}, ChainNode.Chain = {1}.", ServerInstance.INSTANCE.CurrentNode.Chain, ServerInstance.INSTANCE.ChainNode != null && ServerInstance.INSTANCE.ChainNode.Chain);
             }
             logWrapper.Log.InfoFormat("CurrentEdition - {0}.", Common.Edition.CurrentEdition);
         }

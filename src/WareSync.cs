@@ -79,7 +79,7 @@ namespace Brarovo.Integration.Monolit
 		{
 			// An existing mapping keeps the group's native id. Otherwise a new id is made and a
 			// mapping is queued for import.
-			Guid? id;
+			Guid id;
 			if (sortedMapping.ContainsKey(parentRow.TreeId))
 			{
 				id = sortedMapping[parentRow.TreeId].NativeElementId;
@@ -87,12 +87,12 @@ namespace Brarovo.Integration.Monolit
 			else
 			{
 				id = Guid.NewGuid();
-				var newMap = new MappingElement(Guid.NewGuid(), MonolitPlugin.TRANSFER_TYPE, typeof(ProductGroup).Name, id.Value, parentRow.TreeId);
+				var newMap = new MappingElement(Guid.NewGuid(), MonolitPlugin.TRANSFER_TYPE, typeof(ProductGroup).Name, id, parentRow.TreeId);
 				importer.NewMappingElements.Add(newMap);
 				sortedMapping.Add(parentRow.TreeId, newMap);
 			}
 
-			var group = new ProductGroup(id.Value,
+			var group = new ProductGroup(id,
 									new LocalizableValue(parentRow.Is_TreeName_RusNull() ? "" : parentRow._TreeName_Rus),
 									"",
 									parentRow.TreeId,
@@ -256,12 +256,7 @@ namespace Brarovo.Integration.Monolit
 					// between runs.
 					product.Containers.Clear();
 
-					Container oldContainer = null;
-					var oldUnit = oldProduct != null && oldProduct.Containers != null ? oldProduct.Containers.FirstOrDefault(c => c.Name == currentRow.DefaultDespatchUnitId) : null;
-					if (oldUnit != null)
-					{
-						oldContainer = oldUnit;
-					}
+					var oldContainer = oldProduct != null && oldProduct.Containers != null ? oldProduct.Containers.FirstOrDefault(c => c.Name == currentRow.DefaultDespatchUnitId) : null;
 
 					product.Containers.Add(new Container(oldContainer != null ? oldContainer.Id : Guid.NewGuid(), currentRow.DefaultDespatchUnitId, Decimal.One, Decimal.Zero, Decimal.Zero));
 				}
