@@ -354,10 +354,13 @@ namespace Brarovo.Integration.Monolit
 										// VAT is compared only when the total matches, so at most
 										// one mismatch notice is added. A document that could not
 										// be built is not compared.
-										if (invoice != null && depRow.TotalCost != invoice.Sum)
-											results.Add(new OperationResult(SyncNoticeCodes.WrongValuesSum, SyncNotice.Format(SyncNoticeCodes.WrongValuesSum, depRow.TotalCost, invoice.Sum)));
-										else if (invoice != null && depRow.NDS != invoice.NdsSum)
-											results.Add(new OperationResult(SyncNoticeCodes.WrongValuesNds, SyncNotice.Format(SyncNoticeCodes.WrongValuesNds, depRow.NDS, invoice.NdsSum)));
+										if (invoice != null)
+										{
+											if (depRow.TotalCost != invoice.Sum)
+												results.Add(new OperationResult(SyncNoticeCodes.WrongValuesSum, SyncNotice.Format(SyncNoticeCodes.WrongValuesSum, depRow.TotalCost, invoice.Sum)));
+											else if (depRow.NDS != invoice.NdsSum)
+												results.Add(new OperationResult(SyncNoticeCodes.WrongValuesNds, SyncNotice.Format(SyncNoticeCodes.WrongValuesNds, depRow.NDS, invoice.NdsSum)));
+										}
 
 										results.Add(result);
 										if (results.All(r => r.Success))
